@@ -253,9 +253,10 @@ namespace imstrayicon
 
             // Since we use 'icon.Text = hoverText', we have to make sure these are in agreement.
             UpdateAction(reader, "action", ref actionText);
-            // Reading with a null default makes a deleted title count as a change.
+            // Reading with a null default makes a deleted title count as a change. A changed
+            // action alone also needs the hover text rebuilt.
             var titleTextNew = reader.Read("title", null as string);
-            if (titleText == titleTextNew)
+            if (titleText == titleTextNew && icon.Text == buildHoverText())
             {
                 return;
             }

@@ -19,7 +19,7 @@ namespace imstrayicon.tests
     public class JobTests : IDisposable
     {
         private static readonly string KeyName = AppSetting.REGISTRY_BASEDIRECTORY.StringValue + "\\IMS\\Tooltip";
-        private static readonly string ProgramDirectory = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+        private static readonly string ProgramDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         private readonly List<MainForm> forms = new List<MainForm>();
 
@@ -57,6 +57,76 @@ namespace imstrayicon.tests
             Assert.Equal((title + "\n" + action).Substring(0, 63), icon.Text);
         }
 
+        [Fact]
+        public void Balloon_ShowsTitleTextAndIconKindFromTheKey()
+        {
+            var icon = Field<NotifyIcon>(NewForm(), "icon");
+
+            Set("title_balloon", "Backup");
+            Set("action_icon", 2);
+            Set("action_balloon", "Backup finished");
+
+            Assert.True(WaitFor(() => icon.BalloonTipText == "Backup finished"));
+            Assert.Equal("Backup", icon.BalloonTipTitle);
+            Assert.Equal(ToolTipIcon.Warning, icon.BalloonTipIcon);
+        }
+
+        [Fact]
+        public void Balloon_EmptiedTextShowsNone()
+        {
+            var form = NewForm();
+            var icon = Field<NotifyIcon>(form, "icon");
+            Set("action_balloon", "Backup finished");
+            Assert.True(WaitFor(() => icon.BalloonTipText == "Backup finished"));
+            icon.Visible = false;
+
+            Set("action_balloon", "");
+
+            Assert.True(WaitFor(() => Field<string>(form, "actionBalloonText") == ""));
+            Assert.False(icon.Visible);
+        }
+
+        [Fact]
+        public void HoverText_FollowsActionAndTitle()
+        {
+            Set("title", "Agent");
+            Set("action", "Idle");
+            var icon = Field<NotifyIcon>(NewForm(), "icon");
+
+            Set("action", "Scanning");
+            Assert.True(WaitFor(() => icon.Text == "Agent\nScanning"));
+
+            Set("title", "Agent 2");
+            Assert.True(WaitFor(() => icon.Text == "Agent 2\nScanning"));
+        }
+
+        [Fact]
+        public void CloseBalloon_HidesTheIconAndResetsUntilTheNextBalloon()
+        {
+            var icon = Field<NotifyIcon>(NewForm(), "icon");
+
+            Set("close_balloon", 1);
+
+            Assert.True(WaitFor(() => !icon.Visible && Get("close_balloon") == "0"));
+            Set("action_balloon", "Backup finished");
+            Assert.True(WaitFor(() => icon.Visible));
+        }
+
+        [Fact]
+        public void Close_ResetsCloseCountsIgnoreAndExitsWith1()
+        {
+            Set("ignore", "4");
+            using (var program = StartProgram(""))
+            {
+                Set("close", 1);
+
+                Assert.True(program.WaitForExit(20000));
+                Assert.Equal(1, program.ExitCode);
+            }
+            Assert.Equal("0", Get("close"));
+            Assert.Equal("5", Get("ignore"));
+        }
+
         private MainForm NewForm()
         {
             // As in Program.Main, no context is set before the form installs the Windows Forms one.
@@ -64,6 +134,23 @@ namespace imstrayicon.tests
             var form = new MainForm();
             forms.Add(form);
             return form;
+        }
+
+        /// <summary>
+        /// Starts the program as the README's start command does, through the copy of the runtime
+        /// named imstrayicon, and waits until its watcher looks at the key.
+        /// </summary>
+        private static Process StartProgram(string arguments)
+        {
+            Set("close", 9);
+            var program = Process.Start(new ProcessStartInfo(Path.Combine(ProgramDirectory, "imstrayicon"), "imstrayicon.exe " + arguments)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = ProgramDirectory
+            });
+            Assert.True(WaitFor(() => Get("close") == "0"));
+            Thread.Sleep(2000);
+            return program;
         }
 
         private static T Field<T>(object owner, string name)

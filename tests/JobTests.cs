@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -18,10 +19,12 @@ namespace imstrayicon.tests
     /// </summary>
     public class JobTests : IDisposable
     {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private static readonly string KeyName = AppSetting.REGISTRY_BASEDIRECTORY.StringValue + "\\IMS\\Tooltip";
-        private static readonly string ProgramDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         private readonly List<MainForm> forms = new List<MainForm>();
+        private readonly string path = Environment.GetEnvironmentVariable("PATH");
+        private readonly TextWriter error = Console.Error;
 
         public JobTests()
         {
@@ -36,6 +39,8 @@ namespace imstrayicon.tests
                 Field<NotifyIcon>(form, "icon").Dispose();
                 form.Dispose();
             }
+            Environment.SetEnvironmentVariable("PATH", path);
+            Console.SetError(error);
         }
 
         [Fact]
@@ -116,7 +121,7 @@ namespace imstrayicon.tests
         public void Close_ResetsCloseCountsIgnoreAndExitsWith1()
         {
             Set("ignore", "4");
-            using (var program = StartProgram(""))
+            using (var program = StartProgram())
             {
                 Set("close", 1);
 
@@ -125,6 +130,88 @@ namespace imstrayicon.tests
             }
             Assert.Equal("0", Get("close"));
             Assert.Equal("5", Get("ignore"));
+        }
+
+        [Fact]
+        public void LeftClick_CountsOnceAndLaunchesTheUIEachTime()
+        {
+            var launched = UseLauncherThatRecords();
+            Set("click", "4");
+            var icon = Field<NotifyIcon>(NewForm(), "icon");
+
+            Raise(icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0));
+            Assert.Equal("4", Get("click"));
+            Raise(icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            Raise(icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+
+            Assert.Equal("5", Get("click"));
+            Assert.Equal("1", Get("click_toast"));
+            Assert.True(WaitFor(() => File.Exists(launched) && File.ReadAllLines(launched).Length == 2));
+            Assert.Equal("-lloc imstrayicon", File.ReadAllLines(launched)[0]);
+        }
+
+        [Fact]
+        public void LeftClick_LaunchesNothingWhilePcdrcuiRuns()
+        {
+            var launched = UseLauncherThatRecords();
+            var pcdrcui = Path.Combine(Path.GetDirectoryName(launched), "pcdrcui");
+            File.Copy("/bin/sleep", pcdrcui);
+            using (var ui = Process.Start(pcdrcui, "30"))
+            {
+                Raise(Field<NotifyIcon>(NewForm(), "icon"), "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                ui.Kill();
+            }
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(launched));
+        }
+
+        [Fact]
+        public void LeftClick_FailedLaunchIsCountedAndLogged()
+        {
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            var log = new StringWriter();
+            Console.SetError(log);
+
+            Raise(Field<NotifyIcon>(NewForm(), "icon"), "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+
+            Assert.Equal("1", Get("click"));
+            Assert.Contains("WARN imstrayicon.MainForm: imstrayicon exception", log.ToString());
+        }
+
+        [Fact]
+        public void BalloonClick_CountsOnceAndLaunchesNothing()
+        {
+            var launched = UseLauncherThatRecords();
+            Set("click", "not a number");
+            var icon = Field<NotifyIcon>(NewForm(), "icon");
+
+            Raise(icon, "OnBalloonTipClicked", EventArgs.Empty);
+            Raise(icon, "OnBalloonTipClicked", EventArgs.Empty);
+
+            Assert.Equal("1", Get("click"));
+            Assert.Equal("1", Get("click_toast"));
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(launched));
+        }
+
+        [Fact]
+        public void Quit_MakesTheRunningInstanceCloseItself()
+        {
+            using (var quitAlone = Start("-quit"))
+            {
+                Assert.True(quitAlone.WaitForExit(20000));
+                Assert.Equal(0, quitAlone.ExitCode);
+            }
+            Assert.Null(Get("close"));
+
+            using (var program = StartProgram())
+            using (var quit = Start("-quit"))
+            {
+                Assert.True(quit.WaitForExit(20000));
+                Assert.Equal(0, quit.ExitCode);
+                Assert.True(program.WaitForExit(20000));
+                Assert.Equal(1, program.ExitCode);
+            }
         }
 
         private MainForm NewForm()
@@ -136,41 +223,54 @@ namespace imstrayicon.tests
             return form;
         }
 
-        /// <summary>
-        /// Starts the program as the README's start command does, through the copy of the runtime
-        /// named imstrayicon, and waits until its watcher looks at the key.
-        /// </summary>
-        private static Process StartProgram(string arguments)
+        /// <summary>Starts the program as the README's start command does, through the runtime copy named imstrayicon.</summary>
+        private static Process Start(string arguments)
         {
-            Set("close", 9);
-            var program = Process.Start(new ProcessStartInfo(Path.Combine(ProgramDirectory, "imstrayicon"), "imstrayicon.exe " + arguments)
+            var directory = AppDomain.CurrentDomain.BaseDirectory;
+            return Process.Start(new ProcessStartInfo(Path.Combine(directory, "imstrayicon"), "imstrayicon.exe " + arguments)
             {
                 UseShellExecute = false,
-                WorkingDirectory = ProgramDirectory
+                WorkingDirectory = directory
             });
+        }
+
+        /// <summary>Starts an instance and waits until it has cleared close and its watcher looks at the key.</summary>
+        private static Process StartProgram()
+        {
+            Set("close", 9);
+            var program = Start("");
             Assert.True(WaitFor(() => Get("close") == "0"));
             Thread.Sleep(2000);
             return program;
         }
 
+        /// <summary>Puts first on PATH a pcdlauncher.exe that writes its arguments to the returned file.</summary>
+        private string UseLauncherThatRecords()
+        {
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var launcher = Path.Combine(directory, "pcdlauncher.exe");
+            File.WriteAllText(launcher, "#!/bin/sh\necho $@ >> " + directory + "/launched\n");
+            Process.Start("chmod", "+x " + launcher).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", directory + ":" + path);
+            return Path.Combine(directory, "launched");
+        }
+
+        /// <summary>Raises an event of the icon as the NotifyIcon does.</summary>
+        private static void Raise(NotifyIcon icon, string method, EventArgs args)
+        {
+            typeof(NotifyIcon).GetMethod(method, Private).Invoke(icon, new object[] { args });
+        }
+
         private static T Field<T>(object owner, string name)
         {
-            var field = owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            return (T)field.GetValue(owner);
+            return (T)owner.GetType().GetField(name, Private).GetValue(owner);
         }
 
         /// <summary>Writes as the agent does: a whole number as a DWord, text as a string.</summary>
         private static void Set(string name, object value)
         {
-            var writer = RegistryWriter.Open(Registry.Hive.LOCAL_MACHINE, KeyName);
-            if (value is int)
-            {
-                writer.Write(name, value);
-            }
-            else
-            {
-                writer.Write(name, value, Microsoft.Win32.RegistryValueKind.String);
-            }
+            RegistryWriter.Open(Registry.Hive.LOCAL_MACHINE, KeyName)
+                .Write(name, value, value is int ? Microsoft.Win32.RegistryValueKind.DWord : Microsoft.Win32.RegistryValueKind.String);
         }
 
         private static string Get(string name)

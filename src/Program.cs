@@ -45,7 +45,7 @@ namespace imstrayicon
 
             var processes = Process.GetProcessesByName("imstrayicon").ToList();
             // More than one process means another instance besides this one. Raising close makes
-            // it exit itself. Only if the registry update throws is every imstrayicon process
+            // it exit itself. Only if the registry update fails is every imstrayicon process
             // killed.
             if (processes.Count > 1)
             {
@@ -77,8 +77,8 @@ namespace imstrayicon
                 var writer = RegistryWriter.Open(Registry.Hive.LOCAL_MACHINE, HKLMToolTipKeyName);
                 if (reader == null || writer == null)
                 {
-                    // A key that cannot be opened counts as success, so no processes are killed.
-                    return true;
+                    // A key that cannot be opened is a failed update, so every process is killed.
+                    return false;
                 }
 
                 var closeCount = reader.Read("close", 0);

@@ -212,6 +212,14 @@ namespace imstrayicon.tests
                 Assert.True(program.WaitForExit(20000));
                 Assert.Equal(1, program.ExitCode);
             }
+
+            // Without the key, close can't be raised, so the running instance is killed instead.
+            using (var program = StartProgram())
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(KeyName, false);
+                Start("-quit").Dispose();
+                Assert.True(program.WaitForExit(20000));
+            }
         }
 
         private MainForm NewForm()

@@ -271,13 +271,13 @@ namespace imstrayicon
         /// </summary>
         private void UpdateAction(RegistryReader reader, string actionKey)
         {
-            int action = reader.Read(actionKey, 0);
-            if (actionIcon == action)
+            int newIcon = reader.Read(actionKey, 0);
+            if (actionIcon == newIcon)
             {
                 return;
             }
 
-            actionIcon = action;
+            actionIcon = newIcon;
             HandleActionMessage(titleBalloonText, actionBalloonText, actionIcon);
         }
 
@@ -287,13 +287,13 @@ namespace imstrayicon
         /// </summary>
         private void UpdateAction(RegistryReader reader, string actionKey, ref string prevText)
         {
-            string actionText = reader.Read(actionKey, null as string);
-            if (prevText == actionText)
+            string newText = reader.Read(actionKey, null as string);
+            if (prevText == newText)
             {
                 return;
             }
 
-            prevText = actionText;
+            prevText = newText;
             HandleActionMessage(titleBalloonText, prevText, actionIcon);
         }
 

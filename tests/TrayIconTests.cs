@@ -14,10 +14,10 @@ using Xunit;
 namespace imstrayicon.tests
 {
     /// <summary>
-    /// The jobs of the tray icon, driven through the registry key as the agent drives it. The
+    /// The tray icon's behaviour, driven through the registry key as the agent drives it. The
     /// key is emptied before each test.
     /// </summary>
-    public class JobTests : IDisposable
+    public class TrayIconTests : IDisposable
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private static readonly string KeyName = AppSetting.REGISTRY_BASEDIRECTORY.StringValue + "\\IMS\\Tooltip";
@@ -26,7 +26,7 @@ namespace imstrayicon.tests
         private readonly string path = Environment.GetEnvironmentVariable("PATH");
         private readonly TextWriter error = Console.Error;
 
-        public JobTests()
+        public TrayIconTests()
         {
             Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(KeyName, false);
         }
